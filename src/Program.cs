@@ -1,0 +1,242 @@
+using Newtonsoft.Json;
+using Seagull.BarTender.Print;
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace Torrenex
+{
+    public class GetData
+    {
+        public Data data { get; set; }
+    }
+
+    public class Data
+    {
+        public string WONumber { get; set; }
+        public Product Product { get; set; }
+    }
+
+    public class Product
+    {
+        public string ModelName { get; set; }
+        public string CodeAASPV { get; set; }
+        public string CodeUPC { get; set; }
+        public string CodeAffiliate { get; set; }
+        public string CartonGTIN { get; set; }
+        public double GiftWeightMin { get; set; }
+        public double GiftWeightMax { get; set; }
+    }
+
+    public class GetCarton
+    {
+        public DataCarton data { get; set; }
+    }
+
+    public class DataCarton
+    {
+        public string cartonSn { get; set; }
+        public string[] giftSn { get; set; }
+    }
+
+    public partial class Torrenex : Form
+    {
+        readonly string Host = ConfigurationManager.AppSettings["Host"];
+        readonly string UserID = ConfigurationManager.AppSettings["UserID"];
+        readonly string StationID = ConfigurationManager.AppSettings["StationID"];
+        readonly string Printer = ConfigurationManager.AppSettings["Printer"];
+        readonly HttpClient Client = new HttpClient();
+        readonly Random Rd = new Random();
+        Thread MainThread;
+        string[] Args;
+        GetData DataStored;
+        GetCarton CartonStored;
+        string DataInput = "";
+        string LastInput = "";
+        readonly List<string> GiftInput = new List<string>();
+        readonly List<string> GiftPrint = new List<string>();
+        int GiftQty;
+
+        Engine engine;
+        LabelFormatDocument label;
+
+        public Torrenex()
+        {
+            InitializeComponent();
+        }
+
+        async Task<string[]> Post(string url, string payload)
+        {
+            HttpContent Payload = new StringContent(payload, Encoding.UTF8, "application/json");
+            HttpResponseMessage message = await Client.PostAsync(url, Payload);
+            string res = await message.Content.ReadAsStringAsync();
+            return new string[] { message.StatusCode.ToString(), res };
+        }
+
+        void GetProductInfo()
+        {
+            string payload;
+            try
+            {
+                payload = "{\"data_type\":\"GET_PRODUCT_INFO\",\"dut_id\":\"none\",\"station_id\":\"" + StationID + "\",\"data\":null}";
+                Task<string[]> Req = Task.Run(() => Post(Host + "/shopfloor/api/sendrecvdatasfc/", payload));
+                Req.Wait();
+                if (Req.Result[0].Equals("OK"))
+                {
+                    DataStored = JsonConvert.DeserializeObject<GetData>(Req.Result[1]);
+                }
+                else
+                {
+                    GetProductInfo();
+                }
+            } catch
+            {
+                GetProductInfo();
+            }
+        }
+
+        void GetCartonInfo()
+        {
+            string payload;
+            try
+            {
+                payload = "{\"wo\":\"" + DataStored.data.WONumber + "\"}";
+                Task<string[]> Req = Task.Run(() => Post(Host + "/shopfloor/carton/getCartonOpenByWO/", payload));
+                Req.Wait();
+                if (Req.Result[0].Equals("OK"))
+                {
+                    CartonStored = JsonConvert.DeserializeObject<GetCarton>(Req.Result[1]);
+                    GiftQty = CartonStored.data.giftSn.Length;
+                    if (GiftQty > 0)
+                    {
+                        GiftPrint.Add(CartonStored.data.giftSn[0]);
+                    }
+                }
+                else
+                {
+                    GetCartonInfo();
+                }
+            } catch
+            {
+                GetCartonInfo();
+            }
+        }
+
+        void InputGift()
+        {
+            string payload;
+            try
+            {
+                int tt = Rd.Next(999);
+                double weight = Rd.Next((int)DataStored.data.Product.GiftWeightMin, (int)DataStored.data.Product.GiftWeightMax) + Math.Round(Rd.NextDouble(), 1);
+                payload = "{\"station_name\":\"" + Args[1] + "\",\"line_id\":\"" + Args[0] + "\",\"station_index\":" + int.Parse(Args[2]).ToString() + ",\"wo\":\"" + DataStored.data.WONumber + "\",\"giftSn\":\"" + GiftInput[0] + "\",\"cartonSn\":\"" + CartonStored.data.cartonSn + "\",\"User\":\"" + UserID + "\",\"Description\":\"Scale\",\"Result\":true,\"TotalTime\":" + tt.ToString() + ",\"data\":[{\"id\":\"GiftWeight\",\"name\":\"Scale The Gift\",\"step_name\":\"Gift_Weight\",\"result\":\"PASS\",\"value\":\"" + weight.ToString() + "\",\"lower_limit\":\"" + DataStored.data.Product.GiftWeightMin.ToString() + "\",\"upper_limit\":\"" + DataStored.data.Product.GiftWeightMax.ToString() + "\",\"unit\":\"g\",\"time\":" + tt.ToString() + ",\"enable\":true}]}";
+                Task<string[]> Req = Task.Run(() => Post(Host + "/shopfloor/carton/inputGiftToCarton/", payload));
+                Req.Wait();
+                if (Req.Result[0].Equals("OK"))
+                {
+                    GiftPrint.Add(GiftInput[0]);
+                    GiftInput.RemoveAt(0);
+                    GiftQty++;
+                    if (GiftQty > 1)
+                    {
+                        PrintCarton(CartonStored.data.cartonSn);
+                        GiftPrint.Clear();
+                        GetCartonInfo();
+                    }
+                }
+                else
+                {
+                    InputGift();
+                }
+            }
+            catch
+            {
+                InputGift();
+            }
+        }
+
+        void PrintCarton(string cartonSn)
+        {
+            label.SubStrings["lblModelName"].Value = DataStored.data.Product.ModelName;
+            label.SubStrings["lblCodeAffiliate"].Value = DataStored.data.Product.CodeAffiliate;
+            label.SubStrings["lblCodeUPC"].Value = DataStored.data.Product.CodeUPC;
+            label.SubStrings["lblGift1"].Value = GiftPrint[0];
+            label.SubStrings["lblGift2"].Value = GiftPrint[1];
+            label.SubStrings["lblCartonID"].Value = cartonSn;
+            label.SubStrings["lblCartonGTIN"].Value = DataStored.data.Product.CartonGTIN;
+            label.Print();
+        }
+
+        private void Loop()
+        {
+            while (true)
+            {
+                Thread.Sleep(100);
+                if (GiftInput.Count > 0)
+                {
+                    InputGift();
+                }
+            }
+        }
+
+        private void First_Setup(object obj, EventArgs arg)
+        {
+            Args = StationID.Split('_');
+            GetProductInfo();
+            GetCartonInfo();
+            try
+            {
+                engine = new Engine(true);
+                label = engine.Documents.Open(Directory.GetCurrentDirectory() + "\\Label.btw");
+                engine.Window.Visible = false;
+                label.PrintSetup.PrinterName = Printer;
+                label.PrintSetup.IdenticalCopiesOfLabel = 1;
+            }
+            catch
+            {
+                MessageBox.Show("Error With Label File Or Printer");
+            }
+            MainThread = new Thread(Loop)
+            {
+                IsBackground = true
+            };
+            MainThread.Start();
+        }
+
+        private void Key_Pressed(object obj, KeyPressEventArgs arg)
+        {
+            if (((arg.KeyChar >= '0') && (arg.KeyChar <= '9')) || ((arg.KeyChar >= 'A') && (arg.KeyChar <= 'Z')) || ((arg.KeyChar >= 'a') && (arg.KeyChar <= 'z')))
+            {
+                DataInput += arg.KeyChar.ToString();
+            }
+            if (arg.KeyChar == '\r')
+            {
+                DataInput = DataInput.ToUpper();
+                if (DataInput.StartsWith(DataStored.data.Product.CodeAASPV) && !DataInput.StartsWith("0810") && DataInput.Length > 9 && !LastInput.Equals(DataInput))
+                {
+                    LastInput = DataInput;
+                    GiftInput.Add(DataInput);
+                }
+                DataInput = "";
+            }
+        }
+
+        private void Finish(object obj, FormClosingEventArgs arg)
+        {
+            try
+            {
+                label.Close(SaveOptions.SaveChanges);
+                engine.Stop();
+            } catch
+            {
+
+            }
+        }
+    }
+}
