@@ -45,6 +45,17 @@ namespace Torrenex
         public string[] giftSn { get; set; }
     }
 
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new Torrenex());
+        }
+    }
+
     public partial class Torrenex : Form
     {
         readonly string Host = ConfigurationManager.AppSettings["Host"];
