@@ -7,7 +7,7 @@ from http.server import BaseHTTPRequestHandler, HTTPServer
 with open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "shopfloor.json")) as f:
     WORK_ORDER = json.load(f)
 CARTON_SIZE = 2
-cartons = {}  # carton serial -> {"wo", "gifts"}
+cartons = {}  # carton serial -> its gifts
 open_carton = {}  # work order -> serial of its open carton
 
 
@@ -21,20 +21,20 @@ def carton_open_by_wo(body):
     wo = body.get("wo")
     if wo not in open_carton:
         serial = "CT%s%04d" % (wo, len(cartons) + 1)
-        cartons[serial] = {"wo": wo, "gifts": []}
+        cartons[serial] = []
         open_carton[wo] = serial
     serial = open_carton[wo]
-    return 200, {"data": {"cartonSn": serial, "giftSn": cartons[serial]["gifts"]}}
+    return 200, {"data": {"cartonSn": serial, "giftSn": cartons[serial]}}
 
 
 def input_gift(body):
     wo, serial = body.get("wo"), body.get("cartonSn")
     if open_carton.get(wo) != serial:
         return 400, {"error": "carton is not open"}
-    cartons[serial]["gifts"].append(body.get("giftSn"))
-    if len(cartons[serial]["gifts"]) >= CARTON_SIZE:
+    cartons[serial].append(body.get("giftSn"))
+    if len(cartons[serial]) >= CARTON_SIZE:
         del open_carton[wo]
-    return 200, {"data": {"cartonSn": serial, "giftSn": cartons[serial]["gifts"]}}
+    return 200, {"data": {"cartonSn": serial, "giftSn": cartons[serial]}}
 
 
 ROUTES = {
