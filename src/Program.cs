@@ -93,49 +93,57 @@ namespace Torrenex
         void GetProductInfo()
         {
             string payload;
-            try
+            while (true)
             {
-                payload = "{\"data_type\":\"GET_PRODUCT_INFO\",\"dut_id\":\"none\",\"station_id\":\"" + StationID + "\",\"data\":null}";
-                Task<string[]> Req = Task.Run(() => Post(Host + "/shopfloor/api/sendrecvdatasfc/", payload));
-                Req.Wait();
-                if (Req.Result[0].Equals("OK"))
+                try
                 {
-                    DataStored = JsonConvert.DeserializeObject<GetData>(Req.Result[1]);
-                }
-                else
+                    payload = "{\"data_type\":\"GET_PRODUCT_INFO\",\"dut_id\":\"none\",\"station_id\":\"" + StationID + "\",\"data\":null}";
+                    Task<string[]> Req = Task.Run(() => Post(Host + "/shopfloor/api/sendrecvdatasfc/", payload));
+                    Req.Wait();
+                    if (Req.Result[0].Equals("OK"))
+                    {
+                        DataStored = JsonConvert.DeserializeObject<GetData>(Req.Result[1]);
+                        return;
+                    }
+                    else
+                    {
+                        Thread.Sleep(1000);
+                    }
+                } catch
                 {
-                    GetProductInfo();
+                    Thread.Sleep(1000);
                 }
-            } catch
-            {
-                GetProductInfo();
             }
         }
 
         void GetCartonInfo()
         {
             string payload;
-            try
+            while (true)
             {
-                payload = "{\"wo\":\"" + DataStored.data.WONumber + "\"}";
-                Task<string[]> Req = Task.Run(() => Post(Host + "/shopfloor/carton/getCartonOpenByWO/", payload));
-                Req.Wait();
-                if (Req.Result[0].Equals("OK"))
+                try
                 {
-                    CartonStored = JsonConvert.DeserializeObject<GetCarton>(Req.Result[1]);
-                    GiftQty = CartonStored.data.giftSn.Length;
-                    if (GiftQty > 0)
+                    payload = "{\"wo\":\"" + DataStored.data.WONumber + "\"}";
+                    Task<string[]> Req = Task.Run(() => Post(Host + "/shopfloor/carton/getCartonOpenByWO/", payload));
+                    Req.Wait();
+                    if (Req.Result[0].Equals("OK"))
                     {
-                        GiftPrint.Add(CartonStored.data.giftSn[0]);
+                        CartonStored = JsonConvert.DeserializeObject<GetCarton>(Req.Result[1]);
+                        GiftQty = CartonStored.data.giftSn.Length;
+                        if (GiftQty > 0)
+                        {
+                            GiftPrint.Add(CartonStored.data.giftSn[0]);
+                        }
+                        return;
                     }
-                }
-                else
+                    else
+                    {
+                        Thread.Sleep(1000);
+                    }
+                } catch
                 {
-                    GetCartonInfo();
+                    Thread.Sleep(1000);
                 }
-            } catch
-            {
-                GetCartonInfo();
             }
         }
 
@@ -152,7 +160,10 @@ namespace Torrenex
                 if (Req.Result[0].Equals("OK"))
                 {
                     GiftPrint.Add(GiftInput[0]);
-                    GiftInput.RemoveAt(0);
+                    lock (GiftInput)
+                    {
+                        GiftInput.RemoveAt(0);
+                    }
                     GiftQty++;
                     if (GiftQty > 1)
                     {
@@ -163,12 +174,13 @@ namespace Torrenex
                 }
                 else
                 {
-                    InputGift();
+                    Thread.Sleep(1000);
                 }
             }
             catch
             {
-                InputGift();
+                // Loop sends the gift again while it is still queued
+                Thread.Sleep(1000);
             }
         }
 
@@ -212,6 +224,7 @@ namespace Torrenex
             catch
             {
                 MessageBox.Show("Error With Label File Or Printer");
+                return;
             }
             MainThread = new Thread(Loop)
             {
@@ -232,7 +245,10 @@ namespace Torrenex
                 if (DataInput.StartsWith(DataStored.data.Product.CodeAASPV) && !DataInput.StartsWith("0810") && DataInput.Length > 9 && !LastInput.Equals(DataInput))
                 {
                     LastInput = DataInput;
-                    GiftInput.Add(DataInput);
+                    lock (GiftInput)
+                    {
+                        GiftInput.Add(DataInput);
+                    }
                 }
                 DataInput = "";
             }
@@ -242,8 +258,13 @@ namespace Torrenex
         {
             try
             {
-                label.Close(SaveOptions.SaveChanges);
-                engine.Stop();
+                try
+                {
+                    label.Close(SaveOptions.DoNotSaveChanges);
+                } finally
+                {
+                    engine.Stop();
+                }
             } catch
             {
 

@@ -20,11 +20,11 @@ namespace Torrenex
         public readonly JObject WorkOrder = JObject.Parse(File.ReadAllText(Path.Combine(Stubs, "shopfloor.json")));
         public readonly StringWriter Output = new StringWriter();
         readonly HttpClient client = new HttpClient();
-        readonly Process server;
+        Process server;
 
         public Shopfloor()
         {
-            server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs, "shopfloor.py") + "\"") { UseShellExecute = false });
+            Start();
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             Console.SetOut(Output);
             for (int i = 0; ; i++)
@@ -39,6 +39,11 @@ namespace Torrenex
                     Thread.Sleep(100);
                 }
             }
+        }
+
+        public void Start()
+        {
+            server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Stubs, "shopfloor.py") + "\"") { UseShellExecute = false });
         }
 
         public JToken Post(string route, JObject body)
@@ -125,6 +130,16 @@ namespace Torrenex
             Assert.Equal(carton, label["lblCartonID"]);
             Assert.Equal("TX1FULL0001", label["lblGift1"]);
             Assert.Equal("TX1FULL0002", label["lblGift2"]);
+        }
+
+        [Fact]
+        public void TheStationWaitsForTheShopfloorServerAtStart()
+        {
+            shopfloor.Dispose();
+            int before = shopfloor.Labels().Length;
+            new Thread(() => { Thread.Sleep(10000); shopfloor.Start(); }).Start();
+            new Station().Scan("TX1WAIT0001", "TX1WAIT0002");
+            Assert.Equal("TX1WAIT0002", shopfloor.NextLabel(before)["lblGift2"]);
         }
 
         [Fact]

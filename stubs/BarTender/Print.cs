@@ -9,7 +9,8 @@ namespace Seagull.BarTender.Print
 {
     public enum SaveOptions
     {
-        SaveChanges
+        SaveChanges,
+        DoNotSaveChanges
     }
 
     public class Engine
