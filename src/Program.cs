@@ -64,7 +64,7 @@ namespace Torrenex
         readonly string Printer = ConfigurationManager.AppSettings["Printer"];
         readonly HttpClient Client = new HttpClient();
         readonly Random Rd = new Random();
-        Thread MainThread;
+        Thread WorkerThread;
         string[] Args;
         GetData DataStored;
         GetCarton CartonStored;
@@ -226,11 +226,11 @@ namespace Torrenex
                 MessageBox.Show("Error With Label File Or Printer");
                 return;
             }
-            MainThread = new Thread(Loop)
+            WorkerThread = new Thread(Loop)
             {
                 IsBackground = true
             };
-            MainThread.Start();
+            WorkerThread.Start();
         }
 
         private void Key_Pressed(object obj, KeyPressEventArgs arg)
