@@ -65,7 +65,7 @@ namespace Torrenex
         readonly HttpClient Client = new HttpClient();
         readonly Random Rd = new Random();
         Thread WorkerThread;
-        string[] Args;
+        string[] StationParts;
         GetData DataStored;
         GetCarton CartonStored;
         string DataInput = "";
@@ -154,7 +154,7 @@ namespace Torrenex
             {
                 int tt = Rd.Next(999);
                 double weight = Rd.Next((int)DataStored.data.Product.GiftWeightMin, (int)DataStored.data.Product.GiftWeightMax) + Math.Round(Rd.NextDouble(), 1);
-                payload = "{\"station_name\":\"" + Args[1] + "\",\"line_id\":\"" + Args[0] + "\",\"station_index\":" + int.Parse(Args[2]).ToString() + ",\"wo\":\"" + DataStored.data.WONumber + "\",\"giftSn\":\"" + GiftInput[0] + "\",\"cartonSn\":\"" + CartonStored.data.cartonSn + "\",\"User\":\"" + UserID + "\",\"Description\":\"Scale\",\"Result\":true,\"TotalTime\":" + tt.ToString() + ",\"data\":[{\"id\":\"GiftWeight\",\"name\":\"Scale The Gift\",\"step_name\":\"Gift_Weight\",\"result\":\"PASS\",\"value\":\"" + weight.ToString() + "\",\"lower_limit\":\"" + DataStored.data.Product.GiftWeightMin.ToString() + "\",\"upper_limit\":\"" + DataStored.data.Product.GiftWeightMax.ToString() + "\",\"unit\":\"g\",\"time\":" + tt.ToString() + ",\"enable\":true}]}";
+                payload = "{\"station_name\":\"" + StationParts[1] + "\",\"line_id\":\"" + StationParts[0] + "\",\"station_index\":" + int.Parse(StationParts[2]).ToString() + ",\"wo\":\"" + DataStored.data.WONumber + "\",\"giftSn\":\"" + GiftInput[0] + "\",\"cartonSn\":\"" + CartonStored.data.cartonSn + "\",\"User\":\"" + UserID + "\",\"Description\":\"Scale\",\"Result\":true,\"TotalTime\":" + tt.ToString() + ",\"data\":[{\"id\":\"GiftWeight\",\"name\":\"Scale The Gift\",\"step_name\":\"Gift_Weight\",\"result\":\"PASS\",\"value\":\"" + weight.ToString() + "\",\"lower_limit\":\"" + DataStored.data.Product.GiftWeightMin.ToString() + "\",\"upper_limit\":\"" + DataStored.data.Product.GiftWeightMax.ToString() + "\",\"unit\":\"g\",\"time\":" + tt.ToString() + ",\"enable\":true}]}";
                 Task<string[]> Req = Task.Run(() => Post(Host + "/shopfloor/carton/inputGiftToCarton/", payload));
                 Req.Wait();
                 if (Req.Result[0].Equals("OK"))
@@ -210,7 +210,7 @@ namespace Torrenex
 
         private void First_Setup(object obj, EventArgs arg)
         {
-            Args = StationID.Split('_');
+            StationParts = StationID.Split('_');
             GetProductInfo();
             GetCartonInfo();
             try
