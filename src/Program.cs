@@ -152,9 +152,9 @@ namespace Torrenex
             string payload;
             try
             {
-                int tt = Rd.Next(999);
+                int totalTime = Rd.Next(999);
                 double weight = Rd.Next((int)DataStored.data.Product.GiftWeightMin, (int)DataStored.data.Product.GiftWeightMax) + Math.Round(Rd.NextDouble(), 1);
-                payload = "{\"station_name\":\"" + StationParts[1] + "\",\"line_id\":\"" + StationParts[0] + "\",\"station_index\":" + int.Parse(StationParts[2]).ToString() + ",\"wo\":\"" + DataStored.data.WONumber + "\",\"giftSn\":\"" + GiftInput[0] + "\",\"cartonSn\":\"" + CartonStored.data.cartonSn + "\",\"User\":\"" + UserID + "\",\"Description\":\"Scale\",\"Result\":true,\"TotalTime\":" + tt.ToString() + ",\"data\":[{\"id\":\"GiftWeight\",\"name\":\"Scale The Gift\",\"step_name\":\"Gift_Weight\",\"result\":\"PASS\",\"value\":\"" + weight.ToString() + "\",\"lower_limit\":\"" + DataStored.data.Product.GiftWeightMin.ToString() + "\",\"upper_limit\":\"" + DataStored.data.Product.GiftWeightMax.ToString() + "\",\"unit\":\"g\",\"time\":" + tt.ToString() + ",\"enable\":true}]}";
+                payload = "{\"station_name\":\"" + StationParts[1] + "\",\"line_id\":\"" + StationParts[0] + "\",\"station_index\":" + int.Parse(StationParts[2]).ToString() + ",\"wo\":\"" + DataStored.data.WONumber + "\",\"giftSn\":\"" + GiftInput[0] + "\",\"cartonSn\":\"" + CartonStored.data.cartonSn + "\",\"User\":\"" + UserID + "\",\"Description\":\"Scale\",\"Result\":true,\"TotalTime\":" + totalTime.ToString() + ",\"data\":[{\"id\":\"GiftWeight\",\"name\":\"Scale The Gift\",\"step_name\":\"Gift_Weight\",\"result\":\"PASS\",\"value\":\"" + weight.ToString() + "\",\"lower_limit\":\"" + DataStored.data.Product.GiftWeightMin.ToString() + "\",\"upper_limit\":\"" + DataStored.data.Product.GiftWeightMax.ToString() + "\",\"unit\":\"g\",\"time\":" + totalTime.ToString() + ",\"enable\":true}]}";
                 Task<string[]> Req = Task.Run(() => Post(Host + "/shopfloor/carton/inputGiftToCarton/", payload));
                 Req.Wait();
                 if (Req.Result[0].Equals("OK"))
