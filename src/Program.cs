@@ -84,8 +84,7 @@ namespace Torrenex
 
         async Task<string[]> Post(string url, string payload)
         {
-            HttpContent Payload = new StringContent(payload, Encoding.UTF8, "application/json");
-            HttpResponseMessage message = await Client.PostAsync(url, Payload);
+            HttpResponseMessage message = await Client.PostAsync(url, new StringContent(payload, Encoding.UTF8, "application/json"));
             string res = await message.Content.ReadAsStringAsync();
             return new string[] { message.StatusCode.ToString(), res };
         }
