@@ -9,7 +9,6 @@ namespace Seagull.BarTender.Print
 {
     public enum SaveOptions
     {
-        SaveChanges,
         DoNotSaveChanges
     }
 
